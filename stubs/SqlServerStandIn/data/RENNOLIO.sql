@@ -1,0 +1,5 @@
+-- Master database: one STH property and one STM property, both on this stand-in.
+INSERT INTO YYINTM0100 (COMPANY_ID, CM_ID, INT_HOTEL_ID, WIN_PROP_ID, SR_N, DB_N, US_ID, US_PS, A_IND, PUSH_METHOD_IND)
+VALUES ('WS', 'STH', 'H100', 'P100', '127.0.0.1,14330', 'HOTELSTH', 'sa', 'rennolio', 1, NULL);
+INSERT INTO YYINTM0100 (COMPANY_ID, CM_ID, INT_HOTEL_ID, WIN_PROP_ID, SR_N, DB_N, US_ID, US_PS, A_IND, PUSH_METHOD_IND)
+VALUES ('WS', 'STM', 'H200', 'P200', '127.0.0.1,14330', 'HOTELSTM', 'sa', 'rennolio', 1, NULL);
