@@ -72,7 +72,7 @@ namespace RennoLio
         int ResponseSts = 0;
         string ResEchoTkn = string.Empty;
         string ResResponse = string.Empty;
-        string DirPth = AppDomain.CurrentDomain.BaseDirectory.ToString() + "XmlFiles";
+        string DirPth = AppDomain.CurrentDomain.BaseDirectory.ToString() + "\\XmlFiles";
         string DirResPth = AppDomain.CurrentDomain.BaseDirectory.ToString() + "XmlFiles\\ReservationXml";
 
         string gstNm = "";

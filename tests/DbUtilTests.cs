@@ -10,7 +10,7 @@ namespace RennoLio.Tests
     {
         static clsDbUtil Db()
         {
-            clsDbUtil.m_Doc = Host.WinsXml("sa", "rennolio", StandIns.Server);
+            clsDbUtil.m_Doc = Host.WinsXml("rennolio");
             return new clsDbUtil();
         }
 

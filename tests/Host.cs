@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.ServiceProcess;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -24,34 +23,24 @@ namespace RennoLio.Tests
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Dir, "eventlog"));
         }
 
-        public static string WinsXml(string user, string password, string server = "127.0.0.1,1", string postUrl = "http://127.0.0.1:1/receiver/")
+        /// <summary>A wins.xml for the sample data on the stand-ins, with the given password.</summary>
+        public static string WinsXml(string password)
         {
             string file = Path.Combine(Dir, "wins-" + Guid.NewGuid().ToString("N") + ".xml");
-            File.WriteAllText(file, "<Settings><Server><SNM>" + server + "</SNM><DNM>RENNOLIO</DNM><USR>" + user +
-                "</USR><PWD>" + password + "</PWD><POSTURL>" + postUrl + "</POSTURL></Server></Settings>");
+            File.WriteAllText(file, "<Settings><Server><SNM>" + StandIns.Server + "</SNM><DNM>RENNOLIO</DNM><USR>sa</USR><PWD>" +
+                password + "</PWD><POSTURL>" + StandIns.Receiver + "</POSTURL></Server></Settings>");
             return file;
         }
 
-        /// <summary>Runs OnStart with the given wins.xml, stops the timers and returns the log.</summary>
-        public static string[] Start(string winsXml)
-        {
-            Host service = Run(winsXml);
-            service.Timers(false);
-            return Log();
-        }
-
-        public static Host Run(string winsXml)
+        /// <summary>Runs OnStart with the given wins.xml, then stops the timers before they tick.</summary>
+        public static Host Start(string winsXml)
         {
             clsDbUtil.m_Doc = winsXml;
             Host service = new Host();
             service.OnStart(new string[0]);
-            return service;
-        }
-
-        public void Timers(bool enabled)
-        {
             foreach (string name in new[] { "timer1", "timer2" })
-                ((System.Timers.Timer)typeof(Service1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this)).Enabled = enabled;
+                ((System.Timers.Timer)typeof(Service1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Enabled = false;
+            return service;
         }
 
         public static string[] Log()

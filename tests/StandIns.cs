@@ -9,12 +9,15 @@ using Xunit;
 namespace RennoLio.Tests
 {
     /// <summary>
-    /// Starts the SQL Server stand-in with the sample data on 127.0.0.1,14330, the server that the
-    /// sample databases name, and ends it after the tests.
+    /// Starts the stand-ins with the sample data on the ports that the sample databases name
+    /// (SQL Server on 127.0.0.1,14330, the channel managers and the receiver on 127.0.0.1:18080),
+    /// and ends them after the tests.
     /// </summary>
     public class StandIns : IDisposable
     {
         public const string Server = "127.0.0.1,14330";
+        public const string Receiver = "http://127.0.0.1:18080/receiver/";
+        public static readonly string Received = Path.Combine(Host.Dir, "received");
         public static readonly string Root = FindRoot();
         readonly Process[] processes;
 
@@ -23,13 +26,13 @@ namespace RennoLio.Tests
             processes = new[]
             {
                 Start("SqlServerStandIn", 14330, "14330 " + Quote(Path.Combine(Root, "db", "schema.sql")) + " " + Quote(Path.Combine(Root, "stubs", "SqlServerStandIn", "data"))),
+                Start("ChannelManagerStandIn", 18080, "18080 " + Quote(Path.Combine(Root, "stubs", "ChannelManagerStandIn", "bookings.txt")) + " " + Quote(Received)),
             };
         }
 
         static Process Start(string name, int port, string arguments)
         {
-            string dll = Directory.GetFiles(Path.Combine(Root, "stubs", name, "bin"), name + ".dll", SearchOption.AllDirectories)
-                .OrderByDescending(File.GetLastWriteTimeUtc).First();
+            string dll = Find(Path.Combine("stubs", name), name + ".dll");
             Process process = Process.Start(new ProcessStartInfo("dotnet", Quote(dll) + " " + arguments) { UseShellExecute = false });
             for (int i = 0; i < 100; i++)
             {
@@ -44,6 +47,13 @@ namespace RennoLio.Tests
                 }
             }
             throw new TimeoutException(name + " did not start");
+        }
+
+        /// <summary>The newest build of a project's output file.</summary>
+        public static string Find(string project, string file)
+        {
+            return Directory.GetFiles(Path.Combine(Root, project, "bin"), file, SearchOption.AllDirectories)
+                .OrderByDescending(File.GetLastWriteTimeUtc).First();
         }
 
         static string Quote(string path) => "\"" + path + "\"";

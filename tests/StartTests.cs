@@ -1,7 +1,3 @@
-using System;
-using System.Diagnostics;
-using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace RennoLio.Tests
@@ -12,8 +8,10 @@ namespace RennoLio.Tests
         [Fact]
         public void OnStartReportsWhetherTheServerSettingsAreComplete()
         {
-            Assert.Contains("Basic Requirement Process is finished", Host.Start(Host.WinsXml("sa", "pw")));
-            Assert.Contains("Server Setting Problem", Host.Start(Host.WinsXml("sa", "")));
+            Host.Start(Host.WinsXml("rennolio"));
+            Assert.Equal(new[] { "Service Started", "Basic Requirement Process is finished" }, Host.Log());
+            Host.Start(Host.WinsXml(""));
+            Assert.Equal(new[] { "Service Started", "Server Setting Problem" }, Host.Log());
         }
     }
 }
