@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml;
 using Xunit;
 
 namespace RennoLio.Tests
@@ -75,6 +76,18 @@ namespace RennoLio.Tests
             string[] answers = run.Received.Skip(1).ToArray();
             Assert.All(answers, a => Assert.Contains("<ReservationsList>", a));
             Assert.Equal(new[] { "Book", "Modify", "Cancel" }, answers.Select(a => Regex.Match(a, "ResStatus=\"(\\w+)\"").Groups[1].Value));
+        }
+
+        [Fact]
+        public void XmlBuildFetchAsksForTheLastBookingWhenNoneWasReceived()
+        {
+            Host service = Host.Start(Host.WinsXml("rennolio"));
+            clsDbUtil db = new clsDbUtil();
+            db.wsOpenConnection("Server=" + StandIns.Server + ";Database=HOTELSTM;UID=sa;Pwd=rennolio;");
+            XmlDocument request = service.xmlBuildFetch("P200", "user", "secret", "STM200", "STM", db, "H200");
+            db.wsCloseConnection();
+            Assert.NotNull(request.SelectSingleNode("/OTA_FetchBookingsRQ/Location[@LocationId='STM200']/FetchLastBooking"));
+            Assert.Null(request.SelectSingleNode("//LastBookingReceived"));
         }
 
         [Fact]

@@ -41,13 +41,13 @@ while (true)
 /// <summary>The T-SQL forms the service sends that SQLite lacks.</summary>
 static class Tsql
 {
-    static readonly Regex Convert = new(@"CONVERT\s*\(\s*N?VARCHAR\s*(?:\(\s*\d+\s*\))?\s*,\s*((?:[^,()]|\([^()]*\))+?)\s*,\s*(108|111|112)\s*\)", RegexOptions.IgnoreCase);
+    static readonly Regex ConvertStyle = new(@"CONVERT\s*\(\s*N?VARCHAR\s*(?:\(\s*\d+\s*\))?\s*,\s*((?:[^,()]|\([^()]*\))+?)\s*,\s*(108|111|112)\s*\)", RegexOptions.IgnoreCase);
     static readonly Regex GetDate = new(@"GETDATE\s*\(\s*\)", RegexOptions.IgnoreCase);
     static readonly Dictionary<string, string> Styles = new() { ["108"] = "%H:%M:%S", ["111"] = "%Y/%m/%d", ["112"] = "%Y%m%d" };
 
     public static string ToSqlite(string sql)
     {
-        sql = Convert.Replace(sql, m => $"strftime('{Styles[m.Groups[2].Value]}', {m.Groups[1].Value})");
+        sql = ConvertStyle.Replace(sql, m => $"strftime('{Styles[m.Groups[2].Value]}', {m.Groups[1].Value})");
         sql = GetDate.Replace(sql, "datetime('now','localtime')");
         // A '+' beside a string literal joins strings in T-SQL; SQLite joins them with '||'.
         var text = new StringBuilder();
@@ -111,7 +111,7 @@ class Session(TcpClient client, Dictionary<string, string> databases)
                     break;
             }
         }
-        catch (Exception e) when (e is IOException || e is EndOfStreamException) { }
+        catch (IOException) { }
         finally
         {
             db?.Dispose();
@@ -271,7 +271,7 @@ class Session(TcpClient client, Dictionary<string, string> databases)
             {
                 case 'i': reply.Write((byte)(isNull ? 0 : 4)); if (!isNull) reply.Write((int)(long)row[c]); break;
                 case 'b': reply.Write((byte)(isNull ? 0 : 8)); if (!isNull) reply.Write((long)row[c]); break;
-                case 'f': reply.Write((byte)(isNull ? 0 : 8)); if (!isNull) reply.Write(System.Convert.ToDouble(row[c])); break;
+                case 'f': reply.Write((byte)(isNull ? 0 : 8)); if (!isNull) reply.Write(Convert.ToDouble(row[c])); break;
                 default:
                     // PLP: total length, one chunk, then a zero-length chunk that ends it.
                     if (isNull)
@@ -279,7 +279,7 @@ class Session(TcpClient client, Dictionary<string, string> databases)
                         reply.Write(ulong.MaxValue);
                         break;
                     }
-                    byte[] text = Encoding.Unicode.GetBytes(System.Convert.ToString(row[c], CultureInfo.InvariantCulture));
+                    byte[] text = Encoding.Unicode.GetBytes(Convert.ToString(row[c], CultureInfo.InvariantCulture));
                     reply.Write((ulong)text.Length);
                     if (text.Length > 0)
                     {
