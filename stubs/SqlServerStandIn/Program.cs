@@ -101,7 +101,7 @@ class Session(TcpClient client, Dictionary<string, string> databases)
                 {
                     case 0x12: reply.Write(PreLogin()); break;
                     case 0x10: open = Login(data, reply); break;
-                    case 0x01: Batch(Encoding.Unicode.GetString(data, Headers(data), data.Length - Headers(data)), reply); break;
+                    case 0x01: Batch(Encoding.Unicode.GetString(data.AsSpan(Headers(data))), reply); break;
                     case 0x0E: Transaction(BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(Headers(data))), reply); break;
                     case 0x06: Done(reply, 0x20, 0, 0); break;
                     default: Error(reply, 50000, "Unsupported request type " + type, 16); Done(reply, 0x02, 0, 0); break;
