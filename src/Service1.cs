@@ -200,14 +200,14 @@ namespace RennoLio
 
                 if (bStart == true)
                 {
-                    // synStatus is set here and cleared at the end of a full pass. A tick that
-                    // finds it true does nothing except re-enable the timer.
+                    // synStatus is set once the settings are read and cleared at the end of a full
+                    // pass. A tick that finds it true does nothing except re-enable the timer.
                     if (synStatus == false)
                     {
-                        synStatus = true;
 
                         if (objDb.FnGetServerName())
                         {
+                            synStatus = true;
                             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                             // A certificate is accepted only when validation reports no policy
                             // errors.
@@ -341,6 +341,7 @@ namespace RennoLio
                                                             catch (Exception ex)
                                                             {
                                                                 timer1.Enabled = true;
+                                                                eventLog1.WriteEntry("Error New:-" + ex.ToString());
                                                             }
                                                         }
                                                         else
@@ -441,13 +442,12 @@ namespace RennoLio
                                             //Mode 1 = Undelivered- Cancel
                                             //Mode - = Undelivered- Book
 
-                                            strFetXmlType = "3";
-
 
                                             if (custTbl.Rows.Count > 0)
                                             {
                                                 for (j = 0; j < custTbl.Rows.Count; j++)
                                                 {
+                                                    strFetXmlType = "3";
                                                     eventLog1.WriteEntry("Reservation Fetch Start HotelCode:-" + HotelCode);
                                                     crSql = "SELECT I_URL FROM YYINTM0102 WHERE COMPANY_ID='" + SqlEsc(compId) + "' AND INT_HOTEL_ID ='" +
                                                                   SqlEsc(HotelCode) + "' AND CM_ID='" + SqlEsc(gdsCode) + "' AND A_IND=1 AND I_METH='RS'";
@@ -703,6 +703,7 @@ namespace RennoLio
             }
             catch (Exception ex)
             {
+                eventLog1.WriteEntry("Reservation Fetch:" + ex.Message.ToString());
             }
 
             // After an exception the document comes back partly built, or empty, and is still
@@ -845,6 +846,7 @@ namespace RennoLio
                 }
                 catch (Exception ex)
                 {
+                    eventLog1.WriteEntry("Error New:-" + ex.ToString());
                 }
 
 
@@ -926,6 +928,7 @@ namespace RennoLio
                             wHttpRespCode = ((HttpWebResponse)ex.Response).StatusCode.GetHashCode().ToString();
                             wHttpRespMessage = ((HttpWebResponse)ex.Response).StatusCode.ToString();
                             eventLog1.WriteEntry("Post Error 3:- wHttpRespCode =" + wHttpRespCode + " wHttpRespMessage=" + wHttpRespMessage);
+                            ex.Response.Close();
 
                         }
                         else

@@ -94,6 +94,7 @@ namespace RennoLio
                     ConString = wsConString;
                     wsCon = new SqlConnection(wsConString);
                     wsCon.Open();
+                    bTrans = false;
 
                 }
                 catch (SqlException tderr)
@@ -121,6 +122,7 @@ namespace RennoLio
 
                     wsCon = new SqlConnection(wsConSrr);
                     wsCon.Open();
+                    bTrans = false;
                 }
                 catch (SqlException tderr)
                 {
@@ -168,9 +170,15 @@ namespace RennoLio
                 }
 
             }
+            else if (isTrans == true && bTrans == false)
+            {
+                // A connection already open from an earlier call gets its transaction here.
+                wsCmd.Connection = wsCon;
+                wsTrn = wsCon.BeginTransaction();
+                bTrans = true;
+                wsCmd.Transaction = wsTrn;
+            }
 
-            // When the connection was already open, this returns the command without starting a
-            // transaction, even if isTrans is true.
             return wsCmd;
         }
 
@@ -207,6 +215,14 @@ namespace RennoLio
                 }
 
             }
+            else if (isTrans == true && bTrans == false)
+            {
+                // A connection already open from an earlier call gets its transaction here.
+                wsCmd.Connection = wsCon;
+                wsTrn = wsCon.BeginTransaction();
+                bTrans = true;
+                wsCmd.Transaction = wsTrn;
+            }
 
             return wsCmd;
         }
@@ -228,21 +244,27 @@ namespace RennoLio
             {
                 // When both flags are true, Commit runs first and then Rollback on a finished
                 // transaction, which throws; pass only one.
-                if (bTrans == true)
+                try
                 {
-                    if (IsCommit == true)
+                    if (bTrans == true)
                     {
-                        wsTrn.Commit();
-                    }
+                        if (IsCommit == true)
+                        {
+                            wsTrn.Commit();
+                        }
 
-                    if (IsRollback == true)
-                    {
-                        wsTrn.Rollback();
+                        if (IsRollback == true)
+                        {
+                            wsTrn.Rollback();
+                        }
                     }
                 }
-                // Closing without commit leaves any open transaction to be rolled back by the
-                // server.
-                wsCon.Close();
+                finally
+                {
+                    // Closing without commit leaves any open transaction to be rolled back by the
+                    // server; a Commit or Rollback that throws still closes.
+                    wsCon.Close();
+                }
             }
         }
 

@@ -46,6 +46,16 @@ namespace RennoLio.Tests
             Assert.Equal(2, db.wsGetInt("SELECT COUNT(*) FROM YYINTT0100 WHERE COMPANY_ID='T'"));
             db.wsCloseConnection(false, true);
 
+            // A plain open after a commit leaves nothing to commit on close.
+            db.wsOpenConnection();
+            db.wsCloseConnection(true, false);
+
+            // A transactional open of a connection that is already open starts its transaction.
+            db.wsOpenConnection();
+            db.wsOpenConnection(true);
+            db.wsInsert("INSERT INTO YYINTT0100 (COMPANY_ID, WEBREF_1) VALUES ('T', 'dropped too')");
+            db.wsCloseConnection(false, true);
+
             db.wsOpenConnection(db.wsConString);
             DataTable rows = db.wsGetRows("SELECT WEBREF_1 FROM YYINTT0100 WHERE COMPANY_ID='T'");
             Assert.Equal("kept", Assert.Single(rows.Rows.Cast<DataRow>())["WEBREF_1"]);

@@ -23,11 +23,11 @@ namespace RennoLio.Tests
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Dir, "eventlog"));
         }
 
-        /// <summary>A wins.xml for the sample data on the stand-ins, with the given password.</summary>
-        public static string WinsXml(string password)
+        /// <summary>A wins.xml for the sample data on the stand-ins, with the given password and database.</summary>
+        public static string WinsXml(string password, string database = "RENNOLIO")
         {
             string file = Path.Combine(Dir, "wins-" + Guid.NewGuid().ToString("N") + ".xml");
-            File.WriteAllText(file, "<Settings><Server><SNM>" + StandIns.Server + "</SNM><DNM>RENNOLIO</DNM><USR>sa</USR><PWD>" +
+            File.WriteAllText(file, "<Settings><Server><SNM>" + StandIns.Server + "</SNM><DNM>" + database + "</DNM><USR>sa</USR><PWD>" +
                 password + "</PWD><POSTURL>" + StandIns.Receiver + "</POSTURL></Server></Settings>");
             return file;
         }
@@ -38,9 +38,21 @@ namespace RennoLio.Tests
             clsDbUtil.m_Doc = winsXml;
             Host service = new Host();
             service.OnStart(new string[0]);
-            foreach (string name in new[] { "timer1", "timer2" })
-                ((System.Timers.Timer)typeof(Service1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Enabled = false;
+            service.StopTimers();
             return service;
+        }
+
+        void StopTimers()
+        {
+            foreach (string name in new[] { "timer1", "timer2" })
+                ((System.Timers.Timer)typeof(Service1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this)).Enabled = false;
+        }
+
+        /// <summary>Runs one tick of timer1 here, then stops the timer that the tick re-enables.</summary>
+        public void Tick()
+        {
+            typeof(Service1).GetMethod("OnElapsedTime", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { null, null });
+            StopTimers();
         }
 
         public static string[] Log()

@@ -30,8 +30,8 @@ namespace RennoLio.Tests
             start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
             using (Process service = Process.Start(start))
             {
-                // The STM section forwards its Book, Modify and Cancel answers last.
-                for (int i = 0; i < 200 && Directory.GetFiles(StandIns.Received).Length < 4; i++)
+                // The STM section forwards the Book, Modify and Cancel answers of each login last.
+                for (int i = 0; i < 200 && Directory.GetFiles(StandIns.Received).Length < 7; i++)
                     Thread.Sleep(200);
                 Thread.Sleep(1000);
                 service.Kill();
@@ -75,7 +75,8 @@ namespace RennoLio.Tests
             Assert.Equal(3, run.Log.Count(l => l == "Reservation Fetch End HotelCode:-STM200"));
             string[] answers = run.Received.Skip(1).ToArray();
             Assert.All(answers, a => Assert.Contains("<ReservationsList>", a));
-            Assert.Equal(new[] { "Book", "Modify", "Cancel" }, answers.Select(a => Regex.Match(a, "ResStatus=\"(\\w+)\"").Groups[1].Value));
+            Assert.Equal(new[] { "STM-2001", "STM-2002", "STM-2003", "STM-2101", "STM-2102", "STM-2103" },
+                answers.Select(a => Regex.Match(a, "ID=\"([^\"]+)\"").Groups[1].Value));
         }
 
         [Fact]
