@@ -35,16 +35,16 @@ namespace RennoLio
         private string rosetApiKey;
         private string detectLangKey;
         private string otherLangs;
-                public string ConString { get => connString; set => connString = value; }
+        public string ConString { get => connString; set => connString = value; }
         public string PostURL { get => postUrl; set => postUrl = value; }
         public string _rosetApiKey { get => rosetApiKey; set => rosetApiKey = value; }
         public string _detectLangKey { get => detectLangKey; set => detectLangKey = value; }
         public string othLangs { get => otherLangs; set => otherLangs = value; }
-                public clsDbUtil()
+        public clsDbUtil()
         {
             // The result is ignored, so an instance is still built when a setting is empty, and
             // wsConString then stays empty.
-            bool bldb = FnGetServerName();
+            FnGetServerName();
 
         }
 
@@ -56,8 +56,7 @@ namespace RennoLio
             // ReadXml throws when wins.xml is missing or malformed, so the constructor fails with
             // it.
             xmldoc.ReadXml(m_Doc);
-            DataTable dtstore = new DataTable();
-            dtstore = xmldoc.Tables[0];
+            DataTable dtstore = xmldoc.Tables[0];
             if (dtstore != null && dtstore.Rows.Count > 0)
             {
                 // Each column must exist in the file; a missing one throws here instead of
@@ -112,7 +111,7 @@ namespace RennoLio
         }
 
         //Overload for external string connection
-        public void wsOpenConnection(string wsConSrr)
+        public void wsOpenConnection(string wsConStr)
         {
 
             if ((wsCon == null) || (wsCon.State == ConnectionState.Closed) || (wsCon.State == ConnectionState.Broken))
@@ -120,7 +119,7 @@ namespace RennoLio
                 try
                 {
 
-                    wsCon = new SqlConnection(wsConSrr);
+                    wsCon = new SqlConnection(wsConStr);
                     wsCon.Open();
                     bTrans = false;
                 }
@@ -185,14 +184,14 @@ namespace RennoLio
 
 
         //Overload of tranaction connection for external Connection
-        public SqlCommand wsOpenConnection(string wsConSrr, bool isTrans)
+        public SqlCommand wsOpenConnection(string wsConStr, bool isTrans)
         {
 
             if ((wsCon == null) || (wsCon.State == ConnectionState.Closed) || (wsCon.State == ConnectionState.Broken))
             {
                 try
                 {
-                    wsCon = new SqlConnection(wsConSrr);
+                    wsCon = new SqlConnection(wsConStr);
                     wsCon.Open();
                     bTrans = false;
 
@@ -272,7 +271,6 @@ namespace RennoLio
         //To execute select table query
         public DataTable wsGetRows(string wsQry)
         {
-            wsTbl = null;
             wsTbl = new DataTable();
             wsCmd.Connection = wsCon;
             wsCmd.CommandText = wsQry;
