@@ -72,8 +72,8 @@ namespace RennoLio
         int ResponseSts = 0;
         string ResEchoTkn = string.Empty;
         string ResResponse = string.Empty;
-        string DirPth = AppDomain.CurrentDomain.BaseDirectory.ToString() + "\\XmlFiles";
-        string DirResPth = AppDomain.CurrentDomain.BaseDirectory.ToString() + "XmlFiles\\ReservationXml";
+        string DirPth = AppDomain.CurrentDomain.BaseDirectory + "\\XmlFiles";
+        string DirResPth = AppDomain.CurrentDomain.BaseDirectory + "XmlFiles\\ReservationXml";
 
         string gstNm = "";
         string DranoviaCRSNo = "";
@@ -149,7 +149,7 @@ namespace RennoLio
 
             catch (Exception ex)
             {
-                eventLog1.WriteEntry(ex.Message.ToString());
+                eventLog1.WriteEntry(ex.Message);
             }
         }
 
@@ -180,9 +180,9 @@ namespace RennoLio
                 // Only the first letter of the culture's short date pattern is checked. Patterns
                 // starting with anything other than M or D leave IsDBool as it was.
                 dtForm = System.Threading.Thread.CurrentThread.CurrentCulture.DateTimeFormat.ShortDatePattern;
-                if (dtForm.Substring(0, 1).ToString().ToUpper() == "M")
+                if (dtForm.Substring(0, 1).ToUpper() == "M")
                     IsDBool = false;
-                else if (dtForm.Substring(0, 1).ToString().ToUpper() == "D")
+                else if (dtForm.Substring(0, 1).ToUpper() == "D")
                     IsDBool = true;
 
                 // On the first tick only, this marks the service started and clears synStatus so
@@ -294,7 +294,7 @@ namespace RennoLio
                                                             // One file per hotel code, overwritten on every
                                                             // cycle. A failure to write it does not stop the
                                                             // fetch.
-                                                            xmlPost.Save(AppDomain.CurrentDomain.BaseDirectory.ToString() + "\\XmlFiles\\fetchbooking_" + HotelCode.ToString().Trim() + ".xml");
+                                                            xmlPost.Save(AppDomain.CurrentDomain.BaseDirectory + "\\XmlFiles\\fetchbooking_" + HotelCode.Trim() + ".xml");
                                                         }
                                                         catch (Exception ex)
                                                         {
@@ -364,7 +364,7 @@ namespace RennoLio
                                         // An exception that escapes the inner tries ends the loop,
                                         // and the remaining properties wait for the next run.
                                         timer1.Enabled = true;
-                                        eventLog1.WriteEntry("Reservation Fetch:" + ex.Message.ToString());
+                                        eventLog1.WriteEntry("Reservation Fetch:" + ex.Message);
                                     }
 
                                     // Reset after the catch, so a failed run does not block the
@@ -479,7 +479,7 @@ namespace RennoLio
                                                     if (strFetXmlType == "")
                                                     {
                                                         crMethod = "Book";
-                                                        fnGetXml(custTbl.Rows[j]["G_USR"].ToString().Trim(), custTbl.Rows[j]["G_PWD"].ToString().Trim(), compId.ToString().Trim(), custTbl.Rows[j]["A_ID"].ToString().Trim(),
+                                                        fnGetXml(custTbl.Rows[j]["G_USR"].ToString().Trim(), custTbl.Rows[j]["G_PWD"].ToString().Trim(), compId.Trim(), custTbl.Rows[j]["A_ID"].ToString().Trim(),
                                                                  strFetXmlType, crMethod, strGDSGBLURL, ResEchoTknRS, gdsCode);
                                                     }
                                                     else if (strFetXmlType == "1")
@@ -499,7 +499,7 @@ namespace RennoLio
                                                                 crMethod = "Cancel";
                                                             }
 
-                                                            fnGetXml(custTbl.Rows[j]["G_USR"].ToString().Trim(), custTbl.Rows[j]["G_PWD"].ToString().Trim(), compId.ToString().Trim(), custTbl.Rows[j]["A_ID"].ToString().Trim(),
+                                                            fnGetXml(custTbl.Rows[j]["G_USR"].ToString().Trim(), custTbl.Rows[j]["G_PWD"].ToString().Trim(), compId.Trim(), custTbl.Rows[j]["A_ID"].ToString().Trim(),
                                                                      strFetXmlType, crMethod, strGDSGBLURL, ResEchoTknRS, gdsCode);
                                                         }
                                                     }
@@ -519,7 +519,7 @@ namespace RennoLio
                                                                 crMethod = "Modify";
                                                             }
 
-                                                            fnGetXml(custTbl.Rows[j]["G_USR"].ToString().Trim(), custTbl.Rows[j]["G_PWD"].ToString().Trim(), compId.ToString().Trim(), custTbl.Rows[j]["A_ID"].ToString().Trim(),
+                                                            fnGetXml(custTbl.Rows[j]["G_USR"].ToString().Trim(), custTbl.Rows[j]["G_PWD"].ToString().Trim(), compId.Trim(), custTbl.Rows[j]["A_ID"].ToString().Trim(),
                                                                      strFetXmlType, crMethod, strGDSGBLURL, ResEchoTknRS, gdsCode);
                                                         }
 
@@ -549,7 +549,7 @@ namespace RennoLio
                                                                 crMethod = "Cancel";
                                                             }
 
-                                                            fnGetXml(custTbl.Rows[j]["G_USR"].ToString().Trim(), custTbl.Rows[j]["G_PWD"].ToString().Trim(), compId.ToString().Trim(), custTbl.Rows[j]["A_ID"].ToString().Trim(),
+                                                            fnGetXml(custTbl.Rows[j]["G_USR"].ToString().Trim(), custTbl.Rows[j]["G_PWD"].ToString().Trim(), compId.Trim(), custTbl.Rows[j]["A_ID"].ToString().Trim(),
                                                                      strFetXmlType, crMethod, strGDSGBLURL, ResEchoTknRS, gdsCode);
 
                                                         }
@@ -567,7 +567,7 @@ namespace RennoLio
                                 catch (Exception ex)
                                 {
                                     timer1.Enabled = true;
-                                    eventLog1.WriteEntry("Reservation Fetch:" + ex.Message.ToString());
+                                    eventLog1.WriteEntry("Reservation Fetch:" + ex.Message);
 
                                 }
                                 // Stamped even after an exception, so a failing STM pass waits the
@@ -594,7 +594,7 @@ namespace RennoLio
             catch (Exception ex)
             {
                 timer1.Enabled = true;
-                eventLog1.WriteEntry(ex.Message.ToString());
+                eventLog1.WriteEntry(ex.Message);
             }
         }
 
@@ -703,7 +703,7 @@ namespace RennoLio
             }
             catch (Exception ex)
             {
-                eventLog1.WriteEntry("Reservation Fetch:" + ex.Message.ToString());
+                eventLog1.WriteEntry("Reservation Fetch:" + ex.Message);
             }
 
             // After an exception the document comes back partly built, or empty, and is still
@@ -718,8 +718,8 @@ namespace RennoLio
         {
             // All errors, including IO failures, are swallowed, so logging never interrupts the
             // caller.
-            string pathSplit = AppDomain.CurrentDomain.BaseDirectory.ToString() + "/LogFile";
-            string LogFilePath = AppDomain.CurrentDomain.BaseDirectory.ToString() + "/LogFile/iHGDSSyncLogFile.txt";
+            string pathSplit = AppDomain.CurrentDomain.BaseDirectory + "/LogFile";
+            string LogFilePath = AppDomain.CurrentDomain.BaseDirectory + "/LogFile/iHGDSSyncLogFile.txt";
             StreamWriter strLog;
             try
             {
@@ -791,13 +791,13 @@ namespace RennoLio
 
                 // "" selects Book, "1" Cancel and "2" Modify. "3" selects all undelivered bookings
                 // with no ResStatus. Any other value leaves SelectionCriteria out entirely.
-                if (FetXmlType.ToString() == "")
+                if (FetXmlType == "")
                     sbXMLReq.Append("<SelectionCriteria SelectionType=\"Undelivered\" ResStatus=\"Book\" />");
-                else if (FetXmlType.ToString() == "1")
+                else if (FetXmlType == "1")
                     sbXMLReq.Append("<SelectionCriteria SelectionType=\"Undelivered\" ResStatus=\"Cancel\" />");
-                else if (FetXmlType.ToString() == "2")
+                else if (FetXmlType == "2")
                     sbXMLReq.Append("<SelectionCriteria SelectionType=\"Undelivered\" ResStatus=\"Modify\" />");
-                else if (FetXmlType.ToString() == "3")
+                else if (FetXmlType == "3")
                     sbXMLReq.Append("<SelectionCriteria SelectionType=\"Undelivered\"/>");
 
                 sbXMLReq.Append("</HotelReadRequest>");
@@ -918,7 +918,7 @@ namespace RennoLio
                 }
                 catch (WebException ex)
                 {
-                    eventLog1.WriteEntry("Post Error 2:-" + ex.Message.ToString() + " URL:-" + wURL);
+                    eventLog1.WriteEntry("Post Error 2:-" + ex.Message + " URL:-" + wURL);
                     // A WebException wrapping an inner exception, such as a socket or IO failure,
                     // goes to the Post Error 5 branch instead.
                     if (ex.GetBaseException().GetType().Name == "WebException")
@@ -936,7 +936,7 @@ namespace RennoLio
                             // "999" marks a failure that produced no HTTP response at all, such as
                             // a timeout or a DNS or connection error.
                             wHttpRespCode = "999";
-                            wHttpRespMessage = ex.Message.Replace("'", "").ToString();
+                            wHttpRespMessage = ex.Message.Replace("'", "");
                             eventLog1.WriteEntry("Post Error 4:- wHttpRespCode =" + wHttpRespCode + " wHttpRespMessage=" + wHttpRespMessage);
                         }
 
@@ -946,7 +946,7 @@ namespace RennoLio
                     {
 
                         wHttpRespCode = "999";
-                        wHttpRespMessage = ex.Message.ToString();
+                        wHttpRespMessage = ex.Message;
                         eventLog1.WriteEntry("Post Error 5:- wHttpRespCode =" + wHttpRespCode + " wHttpRespMessage=" + wHttpRespMessage);
                         return "";
                     }
@@ -957,7 +957,7 @@ namespace RennoLio
             catch (WebException ex)
             {
                 wHttpRespCode = "999";
-                wHttpRespMessage = ex.Message.ToString();
+                wHttpRespMessage = ex.Message;
                 eventLog1.WriteEntry("Post Error 6:- wHttpRespCode =" + wHttpRespCode + " wHttpRespMessage=" + wHttpRespMessage);
                 return "";
 
