@@ -106,7 +106,7 @@ namespace RennoLio
             // RennoLioLog, which must exist before the Source and Log settings below are
             // used.
             if (!System.Diagnostics.EventLog.SourceExists("RennoLio"))
-                System.Diagnostics.EventLog.CreateEventSource("RennoLio", "RennoLioLog"); ;
+                System.Diagnostics.EventLog.CreateEventSource("RennoLio", "RennoLioLog");
             eventLog1.Source = "RennoLio";
             eventLog1.Log = "RennoLioLog";
         }
@@ -163,12 +163,11 @@ namespace RennoLio
         void OnElapsedTime(object sender, ElapsedEventArgs e)
         {
 
-            string crHotelCode = "";
             string compId = "";
             string crGDSCode = "WS";
             string gdsCode = "";
             string dtForm;
-            int ifdtForm;
+            int resFetchGap;
             DataTable dtbl;
             int i;
             DataTable custTbl;
@@ -214,9 +213,7 @@ namespace RennoLio
                             ServicePointManager.ServerCertificateValidationCallback = (sender1, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
 
                             #region "Res Fetching"
-                            ifdtForm = 0;
-
-                            ifdtForm = 60;
+                            resFetchGap = 60;
 
                             systmr = getTimer();
 
@@ -230,7 +227,7 @@ namespace RennoLio
                             // Runs at most once per 60 seconds. Ticks come every 10 seconds, so
                             // runs land 61 to 70 seconds apart. Xsystmr starts at 0, so the first
                             // tick runs as soon as the day is more than 60 seconds old.
-                            if (systmr - Xsystmr > ifdtForm)
+                            if (systmr - Xsystmr > resFetchGap)
                             {
 
                                 if (ResPosting == false)
@@ -241,7 +238,6 @@ namespace RennoLio
                                         eventLog1.WriteEntry("Sync Started");
                                         ResPosting = true;
                                         string strGDSGBLURL = string.Empty;
-                                        string strHotelURL = string.Empty;
                                         string HotelCode = "";
                                         crSql = "SELECT * FROM YYINTM0100 WHERE COMPANY_ID='" + crGDSCode + "' AND CM_ID IN ('STH','STMX') AND A_IND=1 AND PUSH_METHOD_IND IS NULL";
 
@@ -385,8 +381,7 @@ namespace RennoLio
                             #region "Dranovia Max Res Fetching"
 
                             timer1.Enabled = false;
-                            int stmifdtForm = 0;
-                            stmifdtForm = 180;
+                            int stmFetchGap = 180;
 
                             systmrStm = getTimer();
 
@@ -396,7 +391,7 @@ namespace RennoLio
                             // Same rollover rule as the first section, with a 180-second gap.
                             // XsystmrStm keeps its own clock, so the two sections are throttled
                             // separately within one tick.
-                            if (systmrStm - XsystmrStm > stmifdtForm)
+                            if (systmrStm - XsystmrStm > stmFetchGap)
                             {
 
                                 try
@@ -407,7 +402,6 @@ namespace RennoLio
 
                                     eventLog1.WriteEntry("Sync Started");
                                     string strGDSGBLURL = string.Empty;
-                                    string strHotelURL = string.Empty;
                                     string HotelCode = "";
                                     crSql = "SELECT * FROM YYINTM0100 WHERE COMPANY_ID='" + crGDSCode + "' AND CM_ID IN ('STM') AND A_IND=1";
 
@@ -627,17 +621,14 @@ namespace RennoLio
 
         public string crSelectPostURL(string crCompId, string crGDSCode, string HotelCode, string crResMethod, string crConString)
         {
-            string crPostURL = string.Empty;
             crSql = "SELECT I_URL FROM YYINTM0102 WHERE COMPANY_ID='" + SqlEsc(crCompId) + "' AND INT_HOTEL_ID ='" +
                           SqlEsc(HotelCode) + "' AND CM_ID='" + SqlEsc(crGDSCode) + "' AND A_IND=1 AND I_METH='" + SqlEsc(crResMethod) + "'";
 
             // Opens and closes its own connection from crConString and overwrites the shared crSql
             // field.
             objDb.wsOpenConnection(crConString);
-            string postUrl = objDb.wsGetVal(crSql);
+            string crPostURL = objDb.wsGetVal(crSql);
             objDb.wsCloseConnection();
-
-            crPostURL = postUrl;
 
             return crPostURL;
         }
@@ -723,8 +714,7 @@ namespace RennoLio
             StreamWriter strLog;
             try
             {
-                var _lockObject = pathSplit;
-                lock (_lockObject)
+                lock (pathSplit)
                 {
                     if (!System.IO.Directory.Exists(pathSplit))
                     {
@@ -735,8 +725,7 @@ namespace RennoLio
                     {
                         using (strLog = File.CreateText(LogFilePath))
                         {
-                            StreamWriter strLog2 = strLog;
-                            strLog2.WriteLine(File.GetLastWriteTime(LogFilePath) + Environment.NewLine + LogFilePath + Environment.NewLine + Logerrors);
+                            strLog.WriteLine(File.GetLastWriteTime(LogFilePath) + Environment.NewLine + LogFilePath + Environment.NewLine + Logerrors);
                         }
                     }
                     else
@@ -756,11 +745,8 @@ namespace RennoLio
         public string xmlBuildFetch_STMDR(string fUsr, string fPwd, string fAid, string strGdsCode, string FetXmlType, string crEchoTkn)
         {
 
-            XmlDocument doc = new XmlDocument();
-
             StringBuilder sbXMLReq = new StringBuilder();
 
-            string OTAXMLContVersionVal = string.Empty;
             // dtTimeSpan carries no offset kind, so zzz writes the machine's local offset. fff
             // comes out as .000 because the server string has no fractional seconds.
             string TimeStamp = dtTimeSpan.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fffzzz");
@@ -817,9 +803,7 @@ namespace RennoLio
         private void fnGetXml(string User, string Psw, string CompID, string Aid, string fetXmlType, string _Mode, string _postUrl, string EchoToken, string GDSCode)
         {
             XmlDocument xmlPostFet = new XmlDocument();
-            string crUniqueId = string.Empty;
             string retXmlRet = string.Empty;
-            string OTAVocNo = "";
 
             try
             {
@@ -880,10 +864,8 @@ namespace RennoLio
                 try
                 {
                     byte[] sentData = Encoding.UTF8.GetBytes(wParam);
-                    Stream sendStream;
-                    sendStream = null;
                     req.ContentLength = sentData.Length;
-                    sendStream = req.GetRequestStream();
+                    Stream sendStream = req.GetRequestStream();
                     sendStream.Write(sentData, 0, sentData.Length);
                     sendStream.Close();
 
