@@ -24,7 +24,7 @@ namespace RennoLio
         static int intCon = 1;
         static bool IsDBool = false;
 
-        #region "Declarastion"
+        #region "Declarations"
         private string wHttpRespCode { get; set; }
         private string wHttpRespMessage { get; set; }
         string crSql = string.Empty;
@@ -127,14 +127,14 @@ namespace RennoLio
             timer2.Enabled = true;
             // Runs after the timers are enabled. A false result here is only logged and does not
             // stop the ticks.
-            getPanel();
+            chkServerSetting();
         }
 
         protected override void OnStop()
         {
         }
 
-        void getPanel()
+        void chkServerSetting()
         {
             try
             {
@@ -310,7 +310,7 @@ namespace RennoLio
                                                         eventLog1.WriteEntry("Post XML:-" + xmlLog.OuterXml.Trim());
 
                                                         crSql = "SELECT CONVERT(VARCHAR,GETDATE(),112) +'.'+ REPLACE(CONVERT(VARCHAR,GETDATE(),108),':','.')";
-                                                        string ResTMspTMspRS = objDb.wsGetVal(crSql);
+                                                        string ResTMspRS = objDb.wsGetVal(crSql);
 
                                                         string retXmlRet = "";
                                                         try
@@ -378,7 +378,7 @@ namespace RennoLio
                             timer1.Enabled = true;
 
                             #endregion
-                            #region "Dranovia Max Res Fetching"
+                            #region "SiteMinder Res Fetching"
 
                             timer1.Enabled = false;
                             int stmFetchGap = 180;
@@ -411,7 +411,7 @@ namespace RennoLio
 
                                     string strFetXmlType = "3";
                                     string crMethod = "";
-                                    string ResTMspTMspRS = "";
+                                    string ResTMspRS = "";
                                     if (dtbl.Rows.Count > 0)
                                     {
                                         eventLog1.WriteEntry("Reservation Sync Started (SiteMinder)");
@@ -452,14 +452,14 @@ namespace RennoLio
 
 
                                                     crSql = "SELECT CONVERT(VARCHAR,GETDATE(),112) +'.'+ REPLACE(CONVERT(VARCHAR,GETDATE(),108),':','.')";
-                                                    ResTMspTMspRS = objDb.wsGetVal(crSql);
+                                                    ResTMspRS = objDb.wsGetVal(crSql);
 
                                                     // The echo token is the server time with dots
                                                     // removed (yyyymmddhhmiss), followed by the local
                                                     // millisecond (0 to 999, not padded). Its length
                                                     // varies by up to two digits. The same token is sent
                                                     // with every mode request for this customer row.
-                                                    string ResEchoTknRS = ResTMspTMspRS.Replace(".", "") + DateTime.Now.Millisecond.ToString();
+                                                    string ResEchoTknRS = ResTMspRS.Replace(".", "") + DateTime.Now.Millisecond.ToString();
                                                     crSql = "SELECT CONVERT(VARCHAR,GETDATE(),111) +'.'+ CONVERT(VARCHAR,GETDATE(),108)";
                                                     string crSpanTime = objDb.wsGetVal(crSql);
 
@@ -650,10 +650,10 @@ namespace RennoLio
                 DataTable crYYINTT0100 = objDb.wsGetRows(crSql);
 
 
-                XmlProcessingInstruction xmlProssing = doc.CreateProcessingInstruction("xml", "version='1.0' encoding='UTF-8'");
+                XmlProcessingInstruction xmlProcessing = doc.CreateProcessingInstruction("xml", "version='1.0' encoding='UTF-8'");
                 // The document is still empty, so ChildNodes[0] is null and InsertBefore appends
                 // the declaration as the first node.
-                doc.InsertBefore(xmlProssing, doc.ChildNodes[0]);
+                doc.InsertBefore(xmlProcessing, doc.ChildNodes[0]);
 
                 XmlElement ota_Reservation = doc.CreateElement("OTA_FetchBookingsRQ");
                 doc.AppendChild(ota_Reservation);
@@ -661,13 +661,13 @@ namespace RennoLio
                 XmlElement Authentication = doc.CreateElement("Authentication");
                 ota_Reservation.AppendChild(Authentication);
 
-                XmlElement UniqueID = doc.CreateElement("Username");
-                UniqueID.InnerText = fUsr.Trim();
-                Authentication.AppendChild(UniqueID);
+                XmlElement Credential = doc.CreateElement("Username");
+                Credential.InnerText = fUsr.Trim();
+                Authentication.AppendChild(Credential);
 
-                UniqueID = doc.CreateElement("Password");
-                UniqueID.InnerText = fPwd.Trim();
-                Authentication.AppendChild(UniqueID);
+                Credential = doc.CreateElement("Password");
+                Credential.InnerText = fPwd.Trim();
+                Authentication.AppendChild(Credential);
 
                 XmlElement Location = doc.CreateElement("Location");
                 Location.SetAttribute("LocationId", fAid.Trim());
